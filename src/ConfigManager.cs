@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DORREVEX.XDD.Domain;
 
 namespace DORREVEX.DF.RegistryService
 {

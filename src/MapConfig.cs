@@ -1,5 +1,4 @@
 using DORREVEX.DF.Utility;
-using DORREVEX.XDD.Domain;
 
 namespace DORREVEX.DF.RegistryService
 {

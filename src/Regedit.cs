@@ -189,7 +189,7 @@ namespace DORREVEX.DF.RegistryService
             var hiveList = new List<string>();
 
             // Without a user name the hive is picked by substrings of the key, so one key can map
-            // to several machine hives; a user name always selects that user's NTUSER.dat.
+            // to several machine hives; a user name always selects that user's NTUSER.DAT.
             if (string.IsNullOrEmpty(userName))
             {
                 var tmpKey = regeditKey.ToLower();
@@ -219,7 +219,7 @@ namespace DORREVEX.DF.RegistryService
             }
             else
             {
-                hiveList.Add(GetUserKeyPath(userName, "NTUSER.dat", osPartition));
+                hiveList.Add(GetUserKeyPath(userName, "NTUSER.DAT", osPartition));
             }
 
             return hiveList;
@@ -362,7 +362,7 @@ namespace DORREVEX.DF.RegistryService
                     try
                     {
                         var regeditNode = new RegeditNode();
-                        regeditNode.Key = Path.Combine(keyName, subkeyName);
+                        regeditNode.Key = keyName + @"\" + subkeyName;
                         var subkey = key.OpenSubKey(subkeyName);
 
                         subkey.GetValueNames().ForEach(

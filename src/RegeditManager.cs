@@ -26,6 +26,16 @@ namespace DORREVEX.DF.RegistryService
         private static RegeditDLL.lpfnInsertNetworkMacInfoList _MacCallBack;
         private Dictionary<string, string> _DictUserInfo;
         private Dictionary<string, string> _RegeditFilePath;
+
+        public RegeditManager(Partition osPartition)
+        {
+            _OSPartition = osPartition;
+            _regedit = new Regedit();
+            if (_ListNetworkCardMacInfo == null)
+                _ListNetworkCardMacInfo = new List<NETWORK_CARD_MAC_INFO>();
+            _RegeditFilePath = GetRegistryFilePath();
+        }
+
         private IEnumerable<UserPathInfo> UserPathInfos
         {
             get
@@ -778,7 +788,7 @@ namespace DORREVEX.DF.RegistryService
             CloneOSInfo cloneInfo = new CloneOSInfo();
             cloneInfo.Manufacturer = "Microsoft";
             cloneInfo.IsClone = Language.Get("LANGKEY_Fou_02408");
-            string configPath = Path.Combine(partition.Path, "WINDOWS\\system32\\config\\system");
+            string configPath = Path.Combine(partition.Path, "WINDOWS\\system32\\config\\software");
             FileX configFile = partition.FirstOrDefault(configPath);
             if (configFile == null)
             {
@@ -798,7 +808,7 @@ namespace DORREVEX.DF.RegistryService
             info.Model = GetNodePropertyValue(cloneValue, "Model");
             info.InstallTime = GetNodePropertyValue(cloneValue, "AcessTime");
             info.SupportURL = GetNodePropertyValue(cloneValue, "SupportURL");
-            info.IsClone = manufacturerList.Contains(cloneInfo.Manufacturer) ? Language.Get("LANGKEY_Fou_02409") : Language.Get("LANGKEY_Shi_02410");
+            info.IsClone = manufacturerList.Contains(info.Manufacturer) ? Language.Get("LANGKEY_Fou_02409") : Language.Get("LANGKEY_Shi_02410");
             info.SourceFilePaths.AddRange(GetRelationPath(new[] { "HKEY_LocalMachine" }));
             return info;
         }
@@ -1126,6 +1136,9 @@ namespace DORREVEX.DF.RegistryService
             
             foreach (RegeditNode item in node.NodeCollection)
             {
+                // The Names key itself comes back with its subkeys and is no user.
+                if (item.Key.Equals(mapConfig.RegeditKeys[0]))
+                    continue;
                 UserPathInfo userInfo = new UserPathInfo();
                 userInfo.UserName = item.Key.Split('\\').LastOrDefault();
                 userInfo.SourceFilePaths.AddRange(GetRelationPath(mapConfig.RegeditKeys));
@@ -1187,9 +1200,9 @@ namespace DORREVEX.DF.RegistryService
             RegeditNode node = Query(mapConfig.RegeditKeys[0], "", true);
             foreach (RegeditNode item in node.NodeCollection)
             {
-                // The substring keeps the leading backslash, so the dictionary key has the form
-                // "\S-1-5-21-...".
-                string usernameStr = item.Key.Substring(item.Key.LastIndexOf('\\'));
+                // The substring drops the backslash, so the dictionary key is the SID itself, of
+                // the form "S-1-5-21-...".
+                string usernameStr = item.Key.Substring(item.Key.LastIndexOf('\\') + 1);
                 //S-1-5-21-125716764-2901235732-1660637453-1000 长度是5，非法情况是c3
                 if (usernameStr.Split('-').Length < 5)
                     continue;
@@ -1700,7 +1713,7 @@ namespace DORREVEX.DF.RegistryService
 
                     // Only subkeys whose path starts with "<RegeditKeys[2]>\LastVisited" are read,
                     // which covers both the LastVisitedMRU and LastVisitedPidlMRU style names.
-                    node.NodeCollection.Where(p => p.Key.StartsWith(Path.Combine(config.RegeditKeys[2], "LastVisited"))).ForEach(n =>
+                    node.NodeCollection.Where(p => p.Key.StartsWith(config.RegeditKeys[2] + @"\LastVisited")).ForEach(n =>
                     {
                         n.ItemCollection.ForEach(data =>
                         {

@@ -63,6 +63,14 @@ namespace DORREVEX.DF.RegistryService
         #endregion
 
 
+        protected RegeditTreeCommon(Partition partition, IAsynNotify async)
+        {
+            _Partition = partition;
+            _Async = async;
+            _FloderIcon = "FloderIcon.png";
+            _FileIcon = "FileIcon.png";
+        }
+
         #region protected Function
 
         /// <summary>

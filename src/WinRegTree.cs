@@ -2,7 +2,6 @@ using System;
 using DORREVEX.DF.Domain;
 using DORREVEX.DF.FoundationService.Localization;
 using DORREVEX.DF.Utility;
-using DORREVEX.XDD.ForensicService;
 
 namespace DORREVEX.DF.RegistryService
 {
@@ -35,6 +34,15 @@ namespace DORREVEX.DF.RegistryService
         /// 文件删除图标
         /// </summary>
         private readonly string _FiledelIcon;
+
+        public WinRegTree(Partition partition, Case caseInfo, IAsynNotify async)
+            : base(partition, async)
+        {
+            _CaseInfo = caseInfo;
+            _HparPtr = partition.PartitionHanlder;
+            _FloderdelIcon = "deleteFloderIcon.png";
+            _FiledelIcon = "deleteFileIcon.png";
+        }
 
         /// <summary>
         /// 功能描述：生成注册表目录树,注册表根

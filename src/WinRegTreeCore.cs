@@ -33,6 +33,16 @@ namespace DORREVEX.DF.RegistryService
         private readonly string _FiledelIcon = "deleteFileIcon.png";
         private readonly string _RegdwIcon = "regdwIcon.png";
         private readonly string _RegdwdelIcon = "deleteRegdwIcon.png";
+
+        public WinRegTreeCore(IntPtr partitionHandle, string floderIcon, string floderdelIcon, string fileIcon, string filedelIcon, IAsynNotify async)
+        {
+            _PartitionHandle = partitionHandle;
+            _FloderIcon = floderIcon;
+            _FloderdelIcon = floderdelIcon;
+            _FileIcon = fileIcon;
+            _FiledelIcon = filedelIcon;
+            _Async = async;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Build(FileX fileX)      
         {

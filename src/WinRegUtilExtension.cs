@@ -82,7 +82,7 @@ namespace DORREVEX.DF.RegistryService
             // The list is cleared after freeing so no buffer is released twice on a later call.
             KeyVlaueInfoList.Clear();
         }
-        public static IEnumerable<LINK_REG_VALUE_KEY_INFO> ReadNodeDatas(REG_NODE_KEY_DATA_INFO node)
+        public static IEnumerable<LINK_REG_VALUE_KEY_INFO> ReadNodeDatas(this REG_NODE_KEY_DATA_INFO node)
         {
             // Assumes plvk is a valid pointer; no check is made for a missing value list.
             LINK_REG_VALUE_KEY_INFO nodeInfo = node.plvk.ToStruct<LINK_REG_VALUE_KEY_INFO>();
