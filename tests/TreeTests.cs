@@ -1,0 +1,68 @@
+using System.Linq;
+using DORREVEX.DF.Domain;
+using Xunit;
+
+namespace DORREVEX.DF.RegistryService.Tests
+{
+    /// <summary>
+    /// The fast registry tree of an examined disk and dropping a partition's objects.
+    /// </summary>
+    [Collection("disk")]
+    public class TreeTests
+    {
+        private readonly DiskFixture _Disk;
+
+        public TreeTests(DiskFixture disk)
+        {
+            _Disk = disk;
+        }
+
+        [Fact]
+        public void FastTreeMergesMachineHivesAndHangsUserHives()
+        {
+            var partition = _Disk.NewPartition();
+            var tree = RegistryServices.GetFastRegeditTree(partition, new Notify()).BuildRegeditTree();
+
+            Assert.Equal("E:注册表", tree.NodeText);
+            var machine = tree.Nodes.Single(n => n.NodeText == "HKEY_LOCAL_MACHINE");
+            Assert.Equal(new[] { "SAM", "SOFTWARE", "SYSTEM" }, machine.Nodes.Select(n => n.NodeText).OrderBy(n => n));
+            var version = machine.Nodes.Single(n => n.NodeText == "SOFTWARE").Nodes.Single(n => n.NodeText == "Microsoft")
+                .Nodes.Single(n => n.NodeText == "Windows NT").Nodes.Single(n => n.NodeText == "CurrentVersion");
+            Assert.Equal("Windows 7 Ultimate", version.Nodes.OfType<RegTreeNode>().Single(v => v.Key == "ProductName").Value);
+            Assert.Contains(version.Nodes, n => n.NodeText == "ProfileList");
+
+            var user = Assert.Single(tree.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
+            Assert.Contains(user.Nodes, n => n.NodeText == "Software");
+        }
+
+        [Fact]
+        public void StopBeforeTheBuildLeavesTheHivesOut()
+        {
+            var tree = RegistryServices.GetFastRegeditTree(_Disk.NewPartition(), new Notify());
+            tree.Stop();
+            var root = tree.BuildRegeditTree();
+            Assert.DoesNotContain(root.Nodes, n => n.NodeText == "HKEY_LOCAL_MACHINE");
+            Assert.Empty(root.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
+        }
+
+        [Fact]
+        public void RemovedPartitionGetsANewManager()
+        {
+            var partition = _Disk.NewPartition();
+            var manager = RegistryServices.GetRegistryObj(partition);
+            Assert.Same(manager, RegistryServices.GetRegistryObj(partition));
+            RegistryServices.RemoveRegeditObj(partition);
+            var fresh = RegistryServices.GetRegistryObj(partition);
+            Assert.NotSame(manager, fresh);
+            Assert.Equal("EVIDENCE-PC", fresh.GetOperaSystemInfo().ComputerName);
+        }
+
+        [Fact]
+        public void PartitionWithoutSystemHiveHasNoRegistry()
+        {
+            var partition = Hives.Partition(Hives.Folder("Empty"), EnumOSType.Windows7);
+            Assert.Null(RegistryServices.GetRegistryObj(partition));
+            Assert.Null(RegistryServices.GetFastRegeditTree(partition, new Notify()));
+        }
+    }
+}
