@@ -1223,7 +1223,7 @@ namespace DORREVEX.DF.RegistryService
 
             // The SAM hive is read only when the profile list produced no user at all, and its
             // users get an empty UserPath.
-            if (_DictUserInfo == null)
+            if (infos.Count == 0)
             {
                 _DictUserInfo = new Dictionary<string, string>();
                 RegeditNode regNode2 = Query(@"HKEY_LOCAL_MACHINE\SAM\SAM\Domains\Account\Users", "", true);
