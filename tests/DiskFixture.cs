@@ -141,10 +141,10 @@ namespace DORREVEX.DF.RegistryService.Tests
 ""0""=hex:{Hives.Hex(Encoding.Unicode.GetBytes("notepad.exe\0").Concat(Pidl.List(Pidl.MyComputer, Pidl.Drive("C:\\"), Pidl.Folder("Users"), Pidl.Folder("alice"), Pidl.Folder("DOCUME~1", "Documents"))))}
 ""MRUListEx""=hex:00,00,00,00,ff,ff,ff,ff
 [Software\Microsoft\Windows\CurrentVersion\Explorer\UserAssist\{{CEBFF5CD-ACE2-4F4F-9178-9926F41749EA}}\Count]
-""{Rot13(@"{6D809377-6AF0-444B-8957-A3773F02200E}\7-Zip\7zFM.exe")}""=hex:{Hives.Hex(UserAssistRecord(7, 130775904000000000))}
+""{Rot13(@"{6D809377-6AF0-444B-8957-A3773F02200E}\7-Zip\7zFM.exe").Replace(@"\", @"\\")}""=hex:{Hives.Hex(UserAssistRecord(7, 130775904000000000))}
 ""{Rot13("UEME_CTLSESSION")}""=hex:{Hives.Hex(new byte[16])}
 [Software\Microsoft\Windows\CurrentVersion\Explorer\UserAssist\{{F4E57C4B-2036-45F0-A9AB-443BCFE33D9F}}\Count]
-""{Rot13(@"{A77F5D77-2E2B-44C3-A6A2-ABA601054A51}\Accessories\Paint.lnk")}""=hex:{Hives.Hex(UserAssistRecord(2, 0))}
+""{Rot13(@"{A77F5D77-2E2B-44C3-A6A2-ABA601054A51}\Accessories\Paint.lnk").Replace(@"\", @"\\")}""=hex:{Hives.Hex(UserAssistRecord(2, 0))}
 [Network\Z]
 ""RemotePath""=""\\\\fileserver\\share""
 ""ProviderName""=""Microsoft Windows Network""
