@@ -43,6 +43,7 @@ namespace DORREVEX.DF.RegistryService
             _FiledelIcon = filedelIcon;
             _Async = async;
         }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Build(FileX fileX)      
         {
