@@ -150,16 +150,34 @@ static uint8_t *vk(hive *h, uint8_t *list, uint32_t i, int32_t *size)
     return v && v[0] == 'v' && v[1] == 'k' ? v : NULL;
 }
 
-static const uint8_t *value_data(hive *h, uint8_t *v, uint32_t *len)
+/* A value's data. Data over 16344 bytes may stand in a big-data record (db): its segments are
+   joined into *big, which the caller frees. */
+static const uint8_t *value_data(hive *h, uint8_t *v, uint32_t *len, uint8_t **big)
 {
     uint32_t size = U32(v + 4);
     *len = size & 0x7FFFFFFFu;
+    *big = NULL;
     if (size & 0x80000000u) {
         if (*len > 4)
             *len = 4;
         return v + 8;
     }
     const uint8_t *d = cell(h, U32(v + 8), NULL);
+    if (d && *len > 16344 && d[0] == 'd' && d[1] == 'b') {
+        const uint8_t *list = cell(h, U32(d + 4), NULL);
+        uint32_t have = 0, count = list && (uint64_t)(list - h->buf) + U16(d + 2) * 4u <= h->size ? U16(d + 2) : 0;
+        *big = malloc(*len);
+        for (uint32_t i = 0; i < count && have < *len; i++) {
+            const uint8_t *seg = cell(h, U32(list + i * 4), NULL);
+            uint32_t n = *len - have < 16344 ? *len - have : 16344;
+            if (!seg || (uint64_t)(seg - h->buf) + n > h->size)
+                break;
+            memcpy(*big + have, seg, n);
+            have += n;
+        }
+        *len = have;
+        return *big;
+    }
     if (!d || (uint64_t)(d - h->buf) + *len > h->size)
         *len = 0;
     return d;
@@ -170,12 +188,15 @@ static const uint8_t *value_data(hive *h, uint8_t *v, uint32_t *len)
 static char *value_text(hive *h, void **owner, uint8_t *v, const char *to, int hex_prefix)
 {
     uint32_t len, type = U32(v + 12);
-    const uint8_t *d = value_data(h, v, &len);
-    if ((type == 1 || (type == 2 && !hex_prefix)) && len > 0) {
+    uint8_t *big;
+    const uint8_t *d = value_data(h, v, &len, &big);
+    if (type == 1 || (type == 2 && !hex_prefix)) {
         uint32_t n = 0;
         while (n + 1 < len && (d[n] || d[n + 1]))
             n += 2;
-        return conv(h, owner, "UTF-16LE", to, d, n);
+        char *text = conv(h, owner, "UTF-16LE", to, d, n);
+        free(big);
+        return text;
     }
     char *out = owner ? hnew(h, owner, len * 3 + 32) : calloc(1, len * 3 + 32), *o = out;
     if (type == 4 && len == 4)
@@ -188,6 +209,7 @@ static char *value_text(hive *h, void **owner, uint8_t *v, const char *to, int h
         for (uint32_t i = 0; i < len; i++)
             o += sprintf(o, i ? ",%02x" : "%02x", d[i]);
     }
+    free(big);
     return out;
 }
 

@@ -23,7 +23,8 @@ namespace DORREVEX.DF.RegistryService.Tests
         {
             Folder = Hives.Folder("Disk7");
             var config = Path.Combine(Folder, "Windows", "System32", "config");
-            Hives.Write(Path.Combine(config, "SOFTWARE"), $@"
+            var software = Path.Combine(config, "SOFTWARE");
+            Hives.Write(software, $@"
 [Microsoft\Windows NT\CurrentVersion]
 ""ProductName""=""Windows 7 Ultimate""
 ""CurrentVersion""=""6.1""
@@ -31,6 +32,7 @@ namespace DORREVEX.DF.RegistryService.Tests
 ""CSDVersion""=""Service Pack 1""
 ""RegisteredOwner""=""alice""
 ""InstallDate""=dword:4d2a1b00
+""DigitalProductId""=hex:{Hives.Hex(BigValue)}
 [Microsoft\Windows NT\CurrentVersion\ProfileList\S-1-5-18]
 ""ProfileImagePath""=""C:\\Windows\\system32\\config\\systemprofile""
 [Microsoft\Windows NT\CurrentVersion\ProfileList\{Installer}]
@@ -66,6 +68,7 @@ namespace DORREVEX.DF.RegistryService.Tests
 ""Left""=""behind""
 [-Microsoft\Gone]
 ");
+            Hives.BigData(software, "DigitalProductId");
             Hives.Write(Path.Combine(config, "SYSTEM"), $@"
 [ControlSet001\Control\ComputerName\ComputerName]
 ""ComputerName""=""EVIDENCE-PC""
@@ -156,12 +159,17 @@ namespace DORREVEX.DF.RegistryService.Tests
 ""Item 1""=""[F00000000][T01D09BFDE719C000][O00000000]*C:\\Users\\alice\\Documents\\report.docx""
 [Software\Microsoft\Office\14.0\Excel\File MRU]
 ""Item 1""=""[F00000000][T01D09BFDE719C000][O00000000]*C:\\Users\\alice\\Documents\\budget.xlsx""
-""Item 2""=""""
+""Item 2""=hex(1):
 ");
             Partition = NewPartition();
         }
 
         public Partition Partition { get; }
+
+        /// <summary>
+        /// Data longer than one big-data segment (16344 bytes).
+        /// </summary>
+        public static byte[] BigValue { get; } = Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray();
 
         public Partition NewPartition()
         {

@@ -88,6 +88,43 @@ namespace DORREVEX.DF.RegistryService.Tests
             return b;
         }
 
+        /// <summary>
+        /// Moves the data of the value named name into a big-data record (db) in a new hbin, one
+        /// cell a 16344-byte segment, as Windows keeps data over 16344 bytes; hivex keeps it in one cell.
+        /// </summary>
+        public static void BigData(string path, string name)
+        {
+            var hive = File.ReadAllBytes(path);
+            var vk = Enumerable.Range(0x1000, hive.Length - 0x1100).First(i => hive[i] == 'v' && hive[i + 1] == 'k'
+                && BitConverter.ToUInt16(hive, i + 2) == name.Length && Encoding.ASCII.GetString(hive, i + 20, name.Length) == name);
+            var data = hive.Skip(0x1000 + 4 + BitConverter.ToInt32(hive, vk + 8)).Take(BitConverter.ToInt32(hive, vk + 4)).ToArray();
+            var segments = Enumerable.Range(0, (data.Length + 16343) / 16344).Select(i => data.Skip(i * 16344).Take(16344).ToArray()).ToList();
+            int Size(int length) => (length + 11) & ~7;
+            var bin = hive.Length - 0x1000;
+            var offsets = new List<int>();
+            var at = bin + 0x20 + Size(12) + Size(segments.Count * 4);
+            foreach (var segment in segments)
+            {
+                offsets.Add(at);
+                at += Size(segment.Length);
+            }
+            var binSize = (at - bin + 8 + 0xFFF) & ~0xFFF;
+            var cells = new List<byte>(Encoding.ASCII.GetBytes("hbin"));
+            cells.AddRange(BitConverter.GetBytes(bin).Concat(BitConverter.GetBytes(binSize)).Concat(new byte[20]));
+            void Cell(IEnumerable<byte> content)
+            {
+                var bytes = content.ToArray();
+                cells.AddRange(BitConverter.GetBytes(-Size(bytes.Length)).Concat(bytes).Concat(new byte[Size(bytes.Length) - 4 - bytes.Length]));
+            }
+            Cell(Encoding.ASCII.GetBytes("db").Concat(BitConverter.GetBytes((ushort)segments.Count)).Concat(BitConverter.GetBytes(bin + 0x20 + Size(12))).Concat(new byte[4]));
+            Cell(offsets.SelectMany(BitConverter.GetBytes));
+            segments.ForEach(Cell);
+            cells.AddRange(BitConverter.GetBytes(binSize - cells.Count).Concat(new byte[binSize - cells.Count - 4]));
+            BitConverter.GetBytes(bin + 0x20).CopyTo(hive, vk + 8);
+            BitConverter.GetBytes(bin + binSize).CopyTo(hive, 0x28);
+            File.WriteAllBytes(path, hive.Concat(cells).ToArray());
+        }
+
         public static string Hex(IEnumerable<byte> bytes)
         {
             return string.Join(",", bytes.Select(x => x.ToString("x2")));

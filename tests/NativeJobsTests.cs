@@ -41,6 +41,7 @@ namespace DORREVEX.DF.RegistryService.Tests
             Assert.Equal(1u, product.Attr);
             Assert.Equal("FileIcon.png", product.Icon);
             Assert.Equal("1294605056", version.Nodes.OfType<RegValuekey>().Single(v => v.Key == "InstallDate").Value);
+            Assert.Equal(Hives.Hex(DiskFixture.BigValue), version.Nodes.OfType<RegValuekey>().Single(v => v.Key == "DigitalProductId").Value);
 
             var users = tree.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER");
             Assert.Contains(users.Nodes.Single(n => n.NodeText == "alice").Nodes, n => n.NodeText == "Software");
