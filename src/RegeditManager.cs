@@ -809,12 +809,12 @@ namespace DORREVEX.DF.RegistryService
             info.InstallTime = GetNodePropertyValue(cloneValue, "AcessTime");
             info.SupportURL = GetNodePropertyValue(cloneValue, "SupportURL");
             info.IsClone = manufacturerList.Contains(info.Manufacturer) ? Language.Get("LANGKEY_Fou_02409") : Language.Get("LANGKEY_Shi_02410");
-            info.SourceFilePaths.AddRange(GetRelationPath(new[] { "HKEY_LocalMachine" }));
+            info.SourceFilePaths.AddRange(GetRelationPath(new[] { "HKEY_LOCAL_MACHINE" }));
             return info;
         }
 
         /// <summary>
-        /// 获取SYSTEM克隆信息
+        /// 获取SOFTWARE克隆信息
         /// </summary>
         /// <param name="pVol"></param>
         /// <param name="regValue"></param>

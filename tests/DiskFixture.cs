@@ -61,7 +61,7 @@ namespace DORREVEX.DF.RegistryService.Tests
 [Microsoft\Windows\CurrentVersion\Run]
 ""VMware User Process""=""\""C:\\Program Files\\VMware\\vmtoolsd.exe\"" -n vmusr""
 [Microsoft\Windows\CurrentVersion\OEMInformation]
-""Manufacturer""=""Dell""
+""Manufacturer""=hex(1):{Hives.Utf16Hex("联想")}
 ""Model""=""OptiPlex 7010""
 ""SupportURL""=""support.dell.example""
 [Microsoft\Gone]

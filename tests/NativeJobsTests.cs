@@ -96,12 +96,13 @@ namespace DORREVEX.DF.RegistryService.Tests
         }
 
         [Fact]
-        public void KnownManufacturerIsNoClone()
+        public void UnknownManufacturerIsAClone()
         {
             var clone = Assert.Single(RegistryServices.GetRegistryObj(_Disk.Partition).GetCloneOsInfo());
-            Assert.Equal("Dell", clone.Manufacturer);
+            Assert.Equal("联想", clone.Manufacturer);
             Assert.Equal("OptiPlex 7010", clone.Model);
-            Assert.Equal("否", clone.IsClone);
+            Assert.Equal("是", clone.IsClone);
+            Assert.Contains(clone.SourceFilePaths, p => p.EndsWith("SOFTWARE"));
         }
     }
 

@@ -176,9 +176,12 @@ namespace DORREVEX.DF.ExternalCore
             return Encoding.GetEncoding("GB2312").GetString(bytes.ToArray());
         }
 
+        /// <summary>
+        /// The NUL-terminated text at the pointer in the product's ANSI code page, GB2312.
+        /// </summary>
         public static string ToAnsiString(this IntPtr ptr)
         {
-            return Marshal.PtrToStringAnsi(ptr);
+            return ptr.ToGB2312String();
         }
     }
 }
