@@ -1000,11 +1000,11 @@ namespace DORREVEX.DF.RegistryService
                     // same setting. When the DHCP value is absent, the field is left unset.
                     if (dhcpGateWay.Value != null)
                     {
-                        i.GateWay = dhcpGateWay.Value;
+                        i.GateWay = dhcpGateWay.GetCorrectValue();
                     }
                     else
                     {
-                        i.GateWay = node.ItemCollection.FirstOrDefault(n => n.Key.Equals("DefaultGateway")).Value;  //静态网关
+                        i.GateWay = node.ItemCollection.FirstOrDefault(n => n.Key.Equals("DefaultGateway")).GetCorrectValue();  //静态网关
                     }
                 }
 

@@ -84,6 +84,7 @@ namespace DORREVEX.DF.RegistryService.Tests
             Assert.Equal("Intel(R) PRO/1000 MT Network Connection", modified.Descript);
             Assert.Equal("Local Area Connection", modified.NetName);
             Assert.Equal("192.0.2.23", modified.Ip);
+            Assert.Equal("192.0.2.1", modified.GateWay);
             Assert.Equal("192.0.2.53", modified.DnsServer);
             Assert.Equal(Lease(0x556ba200), modified.ObtainTime);
             Assert.Equal(Lease(0x556cf380), modified.TerminateTime);
