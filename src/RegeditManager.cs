@@ -455,7 +455,9 @@ namespace DORREVEX.DF.RegistryService
                     {
                         SystemPatchInfo patchInfo = new SystemPatchInfo();
                         // Description is preferred, then PackageName, then the key name itself.
-                        patchInfo.DisplayName = node.GetItemValue("Description") ?? node.GetItemValue("PackageName");
+                        patchInfo.DisplayName = node.GetItemValue("Description");
+                        if (string.IsNullOrEmpty(patchInfo.DisplayName))
+                            patchInfo.DisplayName = node.GetItemValue("PackageName");
                         if (string.IsNullOrEmpty(patchInfo.DisplayName))
                             patchInfo.DisplayName = node.Key.Split('\\').LastOrDefault();
                         patchInfo.InstallUser = node.GetItemValue("InstalledBy");

@@ -33,6 +33,9 @@ namespace DORREVEX.DF.RegistryService.Tests
 ""InstalledBy""=""alice""
 ""InstalledDate""=""5/1/2009""
 ""UninstallCommand""=""C:\\WINDOWS\\$NtUninstallKB2347290$\\spuninst\\spuninst.exe""
+[Microsoft\Updates\Windows XP\SP4\KB2510531]
+""PackageName""=""WindowsXP-KB2510531-x86-ENU""
+""InstalledBy""=""alice""
 ");
             Hives.Write(Path.Combine(config, "SYSTEM"), @"
 [ControlSet001\Control\TimeZoneInformation]
@@ -46,7 +49,7 @@ namespace DORREVEX.DF.RegistryService.Tests
 [Software\Microsoft\Internet Explorer\TypedURLs]
 ""url1""=""http://intranet/""
 ");
-            File.WriteAllText(Path.Combine(folder, "Windows", "System32", "oeminfo.ini"), "[General]\r\nManufacturer=Acme\r\nModel=X1\r\n");
+            File.WriteAllText(Path.Combine(folder, "Windows", "System32", "oeminfo.ini"), "[General]\r\nManufacturer=Acer\r\nModel=X1\r\n");
             var manager = RegistryServices.GetRegistryObj(Hives.Partition(folder, EnumOSType.WindowsXP));
 
             var zone = Assert.Single(manager.GetTimeZoneInfo());
@@ -54,11 +57,12 @@ namespace DORREVEX.DF.RegistryService.Tests
             Assert.StartsWith("(GMT+08:00)", zone.Display);
 
             var patches = manager.GetSystemPatchInfo().ToList();
-            Assert.Equal(2, patches.Count);
+            Assert.Equal(3, patches.Count);
             Assert.Equal("Windows XP Hotfix - KB958644", patches[0].DisplayName);
             Assert.Equal("alice", patches[0].InstallUser);
             Assert.Equal("Security Update for Windows XP (KB2347290)", patches[1].DisplayName);
             Assert.Equal(new DateTime(2009, 5, 1), patches[1].InstalledDate);
+            Assert.Equal("WindowsXP-KB2510531-x86-ENU", patches[2].DisplayName);
 
             var words = manager.GetSearchWordInfo().ToList();
             Assert.Equal(new[] { "secret.doc:文件", "budget:内容" }, words.Select(w => w.SearchWord + ":" + w.SearchType));
@@ -66,8 +70,8 @@ namespace DORREVEX.DF.RegistryService.Tests
             Assert.Equal("http://intranet/", Assert.Single(manager.GetUserTypeUrlInfo()).Address);
 
             var clone = Assert.Single(manager.GetCloneOsInfo());
-            Assert.Equal("Acme", clone.Manufacturer);
-            Assert.Equal("是", clone.IsClone);
+            Assert.Equal("Acer", clone.Manufacturer);
+            Assert.Equal("否", clone.IsClone);
         }
     }
 }
