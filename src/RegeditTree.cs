@@ -37,14 +37,14 @@ namespace DORREVEX.DF.RegistryService
                 return _RegeditTree;
             }
 
-            _Async.Advance(1, Language.Get("LANGKEY_KaiShiShengChengZhuCeBiaoJieGo_02414"));
+            _Async.Advance(0, Language.Get("LANGKEY_KaiShiShengChengZhuCeBiaoJieGo_02414"));
             _RegeditFile = new RegeditFile(_Partition);
             _RegeditRead = new RegeditRead();
 
             // From here until the tree is cached, Stop keeps stopping the active core; before this
             // point it returns at once.
             _Atomic = true;
-            // The progress steps 1 + 30 + 50 + 10 + 10 add up to the 100 given to Start.
+            // The progress steps 0 + 30 + 50 + 10 + 10 add up to the 100 given to Start.
             _Async.Advance(30, Language.Get("LANGKEY_ZhengZaiShengChengXiTongJieDia_02415"));
             DFTreeNode systNode = this.BuildSystemTree();
             _Async.Advance(50, Language.Get("LANGKEY_ZhengZaiShengChengYongHuJieDia_02416"));

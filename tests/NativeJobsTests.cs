@@ -112,6 +112,7 @@ namespace DORREVEX.DF.RegistryService.Tests
         public System.Collections.Generic.List<string> Messages { get; } = new System.Collections.Generic.List<string>();
         public string Message => Messages.LastOrDefault();
         public void Start(int total) { }
-        public void Advance(int step, string message) { Messages.Add(message); }
+        public int Total { get; private set; }
+        public void Advance(int step, string message) { Messages.Add(message); Total += step; }
     }
 }

@@ -21,7 +21,8 @@ namespace DORREVEX.DF.RegistryService.Tests
         public void FastTreeMergesMachineHivesAndHangsUserHives()
         {
             var partition = _Disk.NewPartition();
-            var tree = RegistryServices.GetFastRegeditTree(partition, new Notify()).BuildRegeditTree();
+            var notify = new Notify();
+            var tree = RegistryServices.GetFastRegeditTree(partition, notify).BuildRegeditTree();
 
             Assert.Equal("E:注册表", tree.NodeText);
             var machine = tree.Nodes.Single(n => n.NodeText == "HKEY_LOCAL_MACHINE");
@@ -33,6 +34,7 @@ namespace DORREVEX.DF.RegistryService.Tests
 
             var user = Assert.Single(tree.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
             Assert.Contains(user.Nodes, n => n.NodeText == "Software");
+            Assert.Equal(100, notify.Total);
         }
 
         [Fact]
