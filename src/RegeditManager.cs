@@ -1611,7 +1611,6 @@ namespace DORREVEX.DF.RegistryService
         {
             List<DFTreeNode> result = new List<DFTreeNode>();
             MapConfig config = ConfigManager.RegConfigs.First(cfg => cfg.Name == TraceType.RecentRunRecord);
-            Dictionary<string, List<OpenSaveMruInfo>> openSaveDocInfos = new Dictionary<string, List<OpenSaveMruInfo>>();
             bool isWinXp = partition.IsWinNt5();
 
             // This matches only one level below an OpenSave* key, for example
@@ -1620,6 +1619,7 @@ namespace DORREVEX.DF.RegistryService
             string pattern = @"^HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\ComDlg32\\OpenSave[a-zA-Z]*\\[a-zA-Z-\*]+$";
             foreach (UserPathInfo userInfo in UserPathInfos)
             {
+                Dictionary<string, List<OpenSaveMruInfo>> openSaveDocInfos = new Dictionary<string, List<OpenSaveMruInfo>>();
                 RegeditNode node = Query(config.RegeditKeys[2], userInfo.UserName, true);
                 if (node.NodeCollection.Any())
                 {

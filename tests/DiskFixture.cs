@@ -37,6 +37,8 @@ namespace DORREVEX.DF.RegistryService.Tests
 ""ProfileImagePath""=""C:\\Windows\\system32\\config\\systemprofile""
 [Microsoft\Windows NT\CurrentVersion\ProfileList\{Installer}]
 ""ProfileImagePath""=hex(2):{Hives.Utf16Hex(@"C:\Users\alice")}
+[Microsoft\Windows NT\CurrentVersion\ProfileList\S-1-5-21-1004336348-1177238915-682003330-1001]
+""ProfileImagePath""=""C:\\Users\\bob""
 [Microsoft\Windows NT\CurrentVersion\Time Zones\China Standard Time]
 ""Display""=""(UTC+08:00) Beijing, Chongqing, Hong Kong, Urumqi""
 ""Std""=""China Standard Time""
@@ -160,6 +162,10 @@ namespace DORREVEX.DF.RegistryService.Tests
 [Software\Microsoft\Office\14.0\Excel\File MRU]
 ""Item 1""=""[F00000000][T01D09BFDE719C000][O00000000]*C:\\Users\\alice\\Documents\\budget.xlsx""
 ""Item 2""=hex(1):
+");
+            Hives.Write(Path.Combine(Folder, "Users", "bob", "NTUSER.DAT"), $@"
+[Software\Microsoft\Windows\CurrentVersion\Explorer\ComDlg32\OpenSavePidlMRU\txt]
+""0""=hex:{Hives.Hex(Pidl.List(Pidl.MyComputer, Pidl.Drive("C:\\"), Pidl.Folder("Users"), Pidl.Folder("bob"), Pidl.File("notes.txt", "notes.txt")))}
 ");
             Partition = NewPartition();
         }

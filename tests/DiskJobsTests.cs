@@ -120,9 +120,9 @@ namespace DORREVEX.DF.RegistryService.Tests
         [Fact]
         public void ProfileUsersLeaveOutServiceAccounts()
         {
-            var user = Assert.Single(_Manager.GetUserPathInfo());
-            Assert.Equal("alice", user.UserName);
-            Assert.Equal(@"C:\Users\alice", user.UserPath);
+            var users = _Manager.GetUserPathInfo().ToList();
+            Assert.Equal(new[] { "alice", "bob" }, users.Select(u => u.UserName));
+            Assert.Equal(@"C:\Users\alice", users[0].UserPath);
         }
 
         [Fact]

@@ -24,9 +24,9 @@ namespace DORREVEX.DF.RegistryService.Tests
         public void OpenSaveEntryResolvesToTheFileGroupedByExtension()
         {
             var manager = RegistryServices.GetRegistryObj(_Disk.Partition);
-            var group = Assert.Single(manager.ReadOpenSaveDocs(_Disk.Partition));
-            Assert.Equal("docx", group.NodeText);
-            var entry = (OpenSaveMruInfo)Assert.Single(group.Nodes);
+            var groups = manager.ReadOpenSaveDocs(_Disk.Partition).ToList();
+            Assert.Equal(new[] { "docx", "txt" }, groups.Select(g => g.NodeText));
+            var entry = (OpenSaveMruInfo)Assert.Single(groups[0].Nodes);
             Assert.Equal(@"C:\Users\alice\report 2015.docx", entry.Path);
             Assert.Equal("alice", entry.UserName);
         }

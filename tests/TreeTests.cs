@@ -32,8 +32,9 @@ namespace DORREVEX.DF.RegistryService.Tests
             Assert.Equal("Windows 7 Ultimate", version.Nodes.OfType<RegTreeNode>().Single(v => v.Key == "ProductName").Value);
             Assert.Contains(version.Nodes, n => n.NodeText == "ProfileList");
 
-            var user = Assert.Single(tree.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
-            Assert.Contains(user.Nodes, n => n.NodeText == "Software");
+            var users = tree.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes;
+            Assert.Equal(2, users.Count);
+            Assert.All(users, user => Assert.Contains(user.Nodes, n => n.NodeText == "Software"));
             Assert.Equal(100, notify.Total);
         }
 
