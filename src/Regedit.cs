@@ -167,9 +167,9 @@ namespace DORREVEX.DF.RegistryService
 
             foreach (var registryFilePath in registryFilePaths)
             {
-                // The output name comes from the current time down to hundredths of a second, one
-                // file per hive path.
-                var tmpFilePath = Path.Combine(DfContextHelper.CaseTempDir, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-ff-") + ".dorrevex");
+                // The output name comes from the current time down to the tick, one file per hive
+                // path, so a second hive's export does not overwrite the first before it is read.
+                var tmpFilePath = Path.Combine(DfContextHelper.CaseTempDir, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fffffff-") + ".dorrevex");
  
                 // Double quotes inside the key are escaped so the key stays a single quoted
                 // argument to the export tool.

@@ -61,7 +61,7 @@ namespace DORREVEX.DF.RegistryService
             try
             {
                 if (Directory.Exists(RegFilePath))
-                    return Directory.EnumerateFiles(RegFilePath).Where(f => !f.Contains(".")).ToList();
+                    return Directory.EnumerateFiles(RegFilePath).Where(f => !Path.GetFileName(f).Contains(".")).ToList();
             }
             catch (Exception ex)
             {
@@ -112,10 +112,9 @@ namespace DORREVEX.DF.RegistryService
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string ExportFile(string fileSource)
         {
-            // The file name comes from the local clock to hundredths of a second, so two exports
-            // started within the same hundredth share a path and the later one overwrites the
-            // earlier.
-            var exportPath = Path.Combine(DfContextHelper.CaseTempDir, $"{DateTime.Now.ToString("yyyyMMddHHmmssff")}.dorrevex");
+            // The file name comes from the local clock to the tick, so each export, even a failed
+            // one, has a path of its own and never finds an earlier export's file there.
+            var exportPath = Path.Combine(DfContextHelper.CaseTempDir, $"{DateTime.Now.ToString("yyyyMMddHHmmssfffffff")}.dorrevex");
 
             var objParam = string.Empty;
             try

@@ -163,6 +163,11 @@ namespace DORREVEX.DF.RegistryService
                     break;
                 }
                 xmlFile = _RegeditFile.ExportFile(file);
+                // A hive the tool could not export is passed over, as in BuildSystemTree.
+                if (string.IsNullOrEmpty(xmlFile) || !Helper.File.IsValid(xmlFile))
+                {
+                    continue;
+                }
                 _RegeditRead.ReadRegeditFile(xmlFile, core);
                 DFTreeNode node = core.RegTree;
                 // The node is hung under HKEY_CURRENT_USER with _UerData trimmed from the end of

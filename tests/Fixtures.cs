@@ -136,7 +136,7 @@ namespace DORREVEX.DF.RegistryService.Tests
         }
 
         /// <summary>
-        /// A fresh folder for a partition (its path holds no dot).
+        /// A fresh folder for a partition.
         /// </summary>
         public static string Folder(string name)
         {

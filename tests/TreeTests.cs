@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using DORREVEX.DF.Domain;
 using Xunit;
@@ -46,6 +47,31 @@ namespace DORREVEX.DF.RegistryService.Tests
             var root = tree.BuildRegeditTree();
             Assert.DoesNotContain(root.Nodes, n => n.NodeText == "HKEY_LOCAL_MACHINE");
             Assert.Empty(root.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
+        }
+
+        [Fact]
+        public void FastTreeReadsADottedFolderAndPassesOverAUserHiveThatIsNone()
+        {
+            var tree = RegistryServices.GetFastRegeditTree(DottedDisk(), new Notify()).BuildRegeditTree();
+            var machine = tree.Nodes.Single(n => n.NodeText == "HKEY_LOCAL_MACHINE");
+            Assert.Equal("SYSTEM", Assert.Single(machine.Nodes).NodeText);
+            Assert.Empty(tree.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
+        }
+
+        /// <summary>
+        /// A partition in a folder whose path holds a dot, with a SYSTEM hive alone and a user
+        /// whose NTUSER.DAT is no hive.
+        /// </summary>
+        public static Partition DottedDisk()
+        {
+            var folder = Hives.Folder("Disk.Dot");
+            Hives.Write(Path.Combine(folder, "Windows", "System32", "config", "SYSTEM"), @"
+[ControlSet001\Services\SamSs]
+""Start""=dword:00000002
+");
+            Directory.CreateDirectory(Path.Combine(folder, "Users", "carol"));
+            File.WriteAllText(Path.Combine(folder, "Users", "carol", "NTUSER.DAT"), "no hive");
+            return Hives.Partition(folder, EnumOSType.Windows7);
         }
 
         [Fact]
