@@ -41,35 +41,45 @@ namespace DORREVEX.DF.RegistryService
             _RegeditFile = new RegeditFile(_Partition);
             _RegeditRead = new RegeditRead();
 
-            // From here until the tree is cached, Stop keeps stopping the active core; before this
-            // point it returns at once.
+            // From here until the build ends, even by an exception, Stop keeps stopping the active
+            // core; before this point it returns at once.
             _Atomic = true;
-            // The progress steps 0 + 30 + 50 + 10 + 10 add up to the 100 given to Start.
-            _Async.Advance(30, Language.Get("LANGKEY_ZhengZaiShengChengXiTongJieDia_02415"));
-            DFTreeNode systNode = this.BuildSystemTree();
-            _Async.Advance(50, Language.Get("LANGKEY_ZhengZaiShengChengYongHuJieDia_02416"));
-            DFTreeNode userNode = this.BuildUserTree();
-            _Async.Advance(10, Language.Get("LANGKEY_ZhengZaiTianJiaJieDian_02417"));
-
-            DFTreeNode tree = new DFTreeNode();
-            tree.NodeText = _Partition.NameDesc + Language.Get("LANGKEY_ZhuCeBiao_02418");
-            tree.Icon = _FloderIcon;
-            tree.ID = _Partition.ID + "F";
-
-            // The system root has no text of its own, so its children go straight under the
-            // partition root; the user tree is added as one HKEY_CURRENT_USER node.
-            foreach (DFTreeNode node in systNode.Nodes)
+            try
             {
-                tree.Nodes.Add(node);
+                // The progress steps 0 + 30 + 50 + 10 + 10 add up to the 100 given to Start.
+                _Async.Advance(30, Language.Get("LANGKEY_ZhengZaiShengChengXiTongJieDia_02415"));
+                DFTreeNode systNode = this.BuildSystemTree();
+                _Async.Advance(50, Language.Get("LANGKEY_ZhengZaiShengChengYongHuJieDia_02416"));
+                DFTreeNode userNode = this.BuildUserTree();
+                _Async.Advance(10, Language.Get("LANGKEY_ZhengZaiTianJiaJieDian_02417"));
+
+                DFTreeNode tree = new DFTreeNode();
+                tree.NodeText = _Partition.NameDesc + Language.Get("LANGKEY_ZhuCeBiao_02418");
+                tree.Icon = _FloderIcon;
+                tree.ID = _Partition.ID + "F";
+
+                // The system root has no text of its own, so its children go straight under the
+                // partition root; the user tree is added as one HKEY_CURRENT_USER node.
+                foreach (DFTreeNode node in systNode.Nodes)
+                {
+                    tree.Nodes.Add(node);
+                }
+                tree.Nodes.Add(userNode);
+
+                _Async.Advance(10, Language.Get("LANGKEY_WanChengShengCheng_02419"));
+
+                // A stopped build is partial: it is returned but not cached, so the next call
+                // builds the whole tree.
+                if (!_IsStop)
+                    _RegeditTree = tree;
+
+                return tree;
             }
-            tree.Nodes.Add(userNode);
-
-            _Async.Advance(10, Language.Get("LANGKEY_WanChengShengCheng_02419"));
-
-            _RegeditTree = tree;
-            _Atomic = false;
-
-            return tree;
+            finally
+            {
+                _IsStop = false;
+                _Atomic = false;
+            }
         }
 
         /// <summary>

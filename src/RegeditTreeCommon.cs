@@ -59,7 +59,7 @@ namespace DORREVEX.DF.RegistryService
         /// <summary>
         /// 是否启用原子锁
         /// </summary>
-        protected bool _Atomic;
+        protected volatile bool _Atomic;
         #endregion
 
 

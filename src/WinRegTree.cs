@@ -57,31 +57,41 @@ namespace DORREVEX.DF.RegistryService
             }
             _Async.Advance(0, Language.Get("LANGKEY_KaiShiShengChengZhuCeBiaoJieGo_02420"));
             _RegeditFile = new WinRegFile(_CaseInfo, _Partition);
-            // _Atomic stays true for the whole build, so Stop keeps spinning until the tree is
-            // cached and the flag is cleared.
+            // _Atomic stays true for the whole build, so Stop keeps spinning until the build ends,
+            // even by an exception, and the flag is cleared.
             _Atomic = true;
-            _Async.Advance(30, Language.Get("LANGKEY_ZhengZaiShengChengXiTongJieDia_02421"));
-            var systemNode = BuildSystemTree();
-            _Async.Advance(50, Language.Get("LANGKEY_ZhengZaiShengChengYongHuJieDia_02422"));
-            var userNode = BuildUserTree();
-            LogHelper.Info(_Async.Message); 
-            _Async.Advance(10, Language.Get("LANGKEY_ZhengZaiTianJiaJieDian_02423"));
-            var regeditTree = new DFTreeNode();
-            regeditTree.NodeText = _Partition.NameDesc + Language.Get("LANGKEY_ZhuCeBiao_02424");
-            regeditTree.Icon = _FloderIcon;
-            // The "D" suffix keeps this node's ID apart from the partition's own ID.
-            regeditTree.ID = _Partition.ID + "D";
-            // System hive roots sit directly under the partition node, while the user hives stay
-            // grouped under HKEY_CURRENT_USER.
-            foreach (var childNode in systemNode.Nodes)
+            try
             {
-                regeditTree.Nodes.Add(childNode);
+                _Async.Advance(30, Language.Get("LANGKEY_ZhengZaiShengChengXiTongJieDia_02421"));
+                var systemNode = BuildSystemTree();
+                _Async.Advance(50, Language.Get("LANGKEY_ZhengZaiShengChengYongHuJieDia_02422"));
+                var userNode = BuildUserTree();
+                LogHelper.Info(_Async.Message); 
+                _Async.Advance(10, Language.Get("LANGKEY_ZhengZaiTianJiaJieDian_02423"));
+                var regeditTree = new DFTreeNode();
+                regeditTree.NodeText = _Partition.NameDesc + Language.Get("LANGKEY_ZhuCeBiao_02424");
+                regeditTree.Icon = _FloderIcon;
+                // The "D" suffix keeps this node's ID apart from the partition's own ID.
+                regeditTree.ID = _Partition.ID + "D";
+                // System hive roots sit directly under the partition node, while the user hives stay
+                // grouped under HKEY_CURRENT_USER.
+                foreach (var childNode in systemNode.Nodes)
+                {
+                    regeditTree.Nodes.Add(childNode);
+                }
+                regeditTree.Nodes.Add(userNode);
+                _Async.Advance(10, Language.Get("LANGKEY_WanChengShengCheng_02425"));
+                // A stopped build is partial: it is returned but not cached, so the next call
+                // builds the whole tree.
+                if (!_IsStop)
+                    _RegeditTree = regeditTree;
+                return regeditTree;
             }
-            regeditTree.Nodes.Add(userNode);
-            _Async.Advance(10, Language.Get("LANGKEY_WanChengShengCheng_02425"));
-            _RegeditTree = regeditTree;
-            _Atomic = false;
-            return regeditTree;
+            finally
+            {
+                _IsStop = false;
+                _Atomic = false;
+            }
         }
 
         /// <summary>
@@ -166,7 +176,7 @@ namespace DORREVEX.DF.RegistryService
         {
             _IsStop = true;
             // Busy-waits until the build clears _Atomic, asking the current stop controller to
-            // stop on every pass. If the build throws after setting _Atomic, this loop never ends.
+            // stop on every pass.
             while (_Atomic)
             {
                 if (_StopControler != null)

@@ -91,15 +91,21 @@ namespace DORREVEX.DF.RegistryService
             // call while the native side can still invoke it.
             _lpfn_fs = ReadDeepFile;
             IntPtr regfPtr = RegeditDLL.LoadRegFile(_lpfn_fs, _PartitionHandle, ref fileinfo);
-            ScanRegfile(regfPtr, ref regf_data_info);
-            _Async.Advance(0, Language.Get("LANGKEY_ZhengZaiGouJian_02426") + fileName + Language.Get("LANGKEY_JianZhi_02427"));
-            AnalysisRegfile(regf_data_info, regfPtr);
-            _Async.Advance(0, Language.Get("LANGKEY_ZhengZaiGouJian_02428") + fileName + Language.Get("LANGKEY_ShuXingJieGou_02429"));
-            RebuildTree(RegTree);
-            _Async.Advance(0, Language.Get("LANGKEY_ZhengZaiShengCheng_02430") + fileName + Language.Get("LANGKEY_ShuXingJieGou_02431"));
-            // Runs after the tree is complete, since BachWarp and RebuildRegValueKey read from
-            // regfPtr while the tree is built.
-            RegeditDLL.UnLoadRegFile(ref regfPtr);
+            try
+            {
+                ScanRegfile(regfPtr, ref regf_data_info);
+                _Async.Advance(0, Language.Get("LANGKEY_ZhengZaiGouJian_02426") + fileName + Language.Get("LANGKEY_JianZhi_02427"));
+                AnalysisRegfile(regf_data_info, regfPtr);
+                _Async.Advance(0, Language.Get("LANGKEY_ZhengZaiGouJian_02428") + fileName + Language.Get("LANGKEY_ShuXingJieGou_02429"));
+                RebuildTree(RegTree);
+                _Async.Advance(0, Language.Get("LANGKEY_ZhengZaiShengCheng_02430") + fileName + Language.Get("LANGKEY_ShuXingJieGou_02431"));
+            }
+            finally
+            {
+                // Runs after the tree is complete, or when its build throws, since BachWarp and
+                // RebuildRegValueKey read from regfPtr while the tree is built.
+                RegeditDLL.UnLoadRegFile(ref regfPtr);
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -25,7 +25,10 @@ namespace DORREVEX.DF.RegistryService.Tests
         {
             var partition = _Disk.NewPartition();
             var notify = new Notify();
-            var tree = RegistryServices.GetDeepRegeditTree(new Case(partition), partition, notify).BuildRegeditTree();
+            var deep = RegistryServices.GetDeepRegeditTree(new Case(partition), partition, notify);
+            deep.Stop();
+            Assert.DoesNotContain(deep.BuildRegeditTree().Nodes, n => n.NodeText == "HKEY_LOCAL_MACHINE");
+            var tree = deep.BuildRegeditTree();
 
             Assert.Equal("E:注册表", tree.NodeText);
             var machine = tree.Nodes.Single(n => n.NodeText == "HKEY_LOCAL_MACHINE");

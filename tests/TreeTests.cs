@@ -47,6 +47,7 @@ namespace DORREVEX.DF.RegistryService.Tests
             var root = tree.BuildRegeditTree();
             Assert.DoesNotContain(root.Nodes, n => n.NodeText == "HKEY_LOCAL_MACHINE");
             Assert.Empty(root.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
+            Assert.Contains(tree.BuildRegeditTree().Nodes, n => n.NodeText == "HKEY_LOCAL_MACHINE");
         }
 
         [Fact]
