@@ -206,10 +206,16 @@ namespace DORREVEX.DF.RegistryService
             //首先肯定是根节点下面
             if (nodeText[0] != RegTree.NodeText)
             {
-                node = new DFTreeNode();
-                node.Icon = _FloderIcon;
-                node.NodeText = nodeText[0].Trim();
-                RegTree.Nodes.Add(node);
+                // A first-level node that an earlier rebuild made is reused, so that one branch
+                // is not split across copies.
+                node = RegTree.Nodes.FirstOrDefault(t => t.NodeText == nodeText[0].Trim());
+                if (node == null)
+                {
+                    node = new DFTreeNode();
+                    node.Icon = _FloderIcon;
+                    node.NodeText = nodeText[0].Trim();
+                    RegTree.Nodes.Add(node);
+                }
             }
             else
             {

@@ -59,6 +59,16 @@ namespace DORREVEX.DF.RegistryService.Tests
             Assert.Empty(tree.Nodes.Single(n => n.NodeText == "HKEY_CURRENT_USER").Nodes);
         }
 
+        [Fact]
+        public void RebuiltParentsShareOneBranch()
+        {
+            var core = new RegeditTreeCore("FileIcon.png", "FloderIcon.png");
+            foreach (var key in new[] { @"[A\B]", @"[X\Y\Z]", @"[A\C\D]", @"[X\Y\W]" })
+                core.BuildTree(key);
+            var x = Assert.Single(core.RegTree.Nodes, n => n.NodeText == "X");
+            Assert.Equal(new[] { "Z", "W" }, x.Nodes.Single().Nodes.Select(n => n.NodeText));
+        }
+
         /// <summary>
         /// A partition in a folder whose path holds a dot, with a SYSTEM hive alone and a user
         /// whose NTUSER.DAT is no hive.
