@@ -78,7 +78,7 @@ namespace DORREVEX.DF.RegistryService
 
             foreach (var file in exportRegeditKeyFiles)
             {
-                if (!System.Utility.Helper.File.IsValid(file)) return;
+                if (!System.Utility.Helper.File.IsValid(file)) continue;
 
                 using (var sr = new StreamReader(file, Encoding.Unicode))
                 {
@@ -363,24 +363,25 @@ namespace DORREVEX.DF.RegistryService
                     {
                         var regeditNode = new RegeditNode();
                         regeditNode.Key = keyName + @"\" + subkeyName;
-                        var subkey = key.OpenSubKey(subkeyName);
+                        using (var subkey = key.OpenSubKey(subkeyName))
+                        {
+                            subkey.GetValueNames().ForEach(
+                                subkeyData =>
+                                    {
+                                        var regeditItem = new RegeditItem();
+                                        regeditItem.Key = subkeyData;
+                                        var value = subkey.GetValue(subkeyData);
+                                        regeditItem.Value = value == null
+                                                                ? string.Empty
+                                                                : ToCorrectValue(subkey, subkeyData, value);
+                                        regeditNode.ItemCollection.Add(regeditItem);
+                                    });
 
-                        subkey.GetValueNames().ForEach(
-                            subkeyData =>
-                                {
-                                    var regeditItem = new RegeditItem();
-                                    regeditItem.Key = subkeyData;
-                                    var value = subkey.GetValue(subkeyData);
-                                    regeditItem.Value = value == null
-                                                            ? string.Empty
-                                                            : ToCorrectValue(subkey, subkeyData, value);
-                                    regeditNode.ItemCollection.Add(regeditItem);
-                                });
+                            _regeditNodes.Add(new Tuple<string, string, RegeditNode>(regeditNode.Key, username, regeditNode));
 
-                        _regeditNodes.Add(new Tuple<string, string, RegeditNode>(regeditNode.Key, username, regeditNode));
-
-                        if (isRecursion)
-                            ReadSubKeys(subkey, regeditNode.Key, username, true);
+                            if (isRecursion)
+                                ReadSubKeys(subkey, regeditNode.Key, username, true);
+                        }
                     }
                     catch (SecurityException) { }
                     catch (Exception ex)
@@ -537,12 +538,12 @@ namespace DORREVEX.DF.RegistryService
         [MethodImpl(MethodImplOptions.NoInlining)]
         public RegeditNode Query(string queryKey, string username = "", bool isRecursion = false)
         {
-            // With recursion every node whose key starts with queryKey is returned under one
-            // parent keyed by queryKey, which includes the key itself and all cached descendants.
+            // With recursion the key itself and every cached key below it are returned under one
+            // parent keyed by queryKey; a sibling whose name only begins with the same text is not.
             if (isRecursion)
             {
                 var nodes =
-                    _regeditNodes.Where(p => p.Item1.StartsWith(queryKey) &&
+                    _regeditNodes.Where(p => (p.Item1.Equals(queryKey) || p.Item1.StartsWith(queryKey + @"\")) &&
                                              p.Item2.Equals(username)).Select(p => p.Item3);
 
                 // No match yields an empty node, never null.

@@ -106,6 +106,7 @@ namespace DORREVEX.DF.RegistryService.Tests
 ""ImagePath""=hex(2):{Hives.Utf16Hex(@"%SystemRoot%\system32\svchost.exe -k LocalServiceNetworkRestricted")}
 [ControlSet001\Services\Dhcp\Parameters]
 ""Start""=dword:00000003
+[ControlSet001\Services\DhcpServer]
 [ControlSet001\Services\NoStart]
 ""DisplayName""=""No start value""
 [ControlSet001\Services\LanmanServer\Shares]

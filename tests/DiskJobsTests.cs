@@ -196,6 +196,13 @@ namespace DORREVEX.DF.RegistryService.Tests
             var regedit = new Regedit();
             regedit.BuildCache(_Disk.Partition, dhcp, "", true);
             Assert.Single(regedit.Query(k => k.EndsWith("Parameters")).NodeCollection);
+            regedit.BuildCache(_Disk.Partition, @"HKEY_LOCAL_MACHINE\SYSTEM\ControlSet001\Services", "", true);
+            Assert.Equal(2, regedit.Query(dhcp, "", true).NodeCollection.Count);
+
+            // The key names SAM too, and this disk has no SAM hive: SYSTEM is read all the same.
+            const string samSs = @"HKEY_LOCAL_MACHINE\SYSTEM\ControlSet001\Services\SamSs";
+            regedit.BuildCache(TreeTests.DottedDisk(), samSs);
+            Assert.Equal("2", Assert.Single(regedit.Query(samSs).NodeCollection).GetItemValue("Start"));
         }
     }
 }
