@@ -84,7 +84,9 @@ namespace DORREVEX.DF.RegistryService
         }
         public static IEnumerable<LINK_REG_VALUE_KEY_INFO> ReadNodeDatas(this REG_NODE_KEY_DATA_INFO node)
         {
-            // Assumes plvk is a valid pointer; no check is made for a missing value list.
+            // A key with no values, or one whose read failed, has no value list.
+            if (node.plvk == IntPtr.Zero)
+                return new List<LINK_REG_VALUE_KEY_INFO>();
             LINK_REG_VALUE_KEY_INFO nodeInfo = node.plvk.ToStruct<LINK_REG_VALUE_KEY_INFO>();
             var nodes = new List<LINK_REG_VALUE_KEY_INFO>
                 {

@@ -67,6 +67,8 @@ namespace DORREVEX.DF.RegistryService.Tests
             var start = dhcp.ReadNodeDatas().Single(v => v.vki.name.ToGB2312String() == "Start");
             Assert.Equal("2", start.vki.data.ToGB2312String());
             Assert.Equal(4u, start.vki.flag);
+            Assert.Equal(0u, RegeditDLL.GetKeyValueInfo(hive, @"HKLM\SYSTEM\ControlSet001\Services", ref found));
+            Assert.Empty(found.ToStruct<REG_NODE_KEY_DATA_INFO>().ReadNodeDatas());
 
             Assert.NotEqual(0u, RegeditDLL.GetKeyValueInfo(hive, @"HKLM\SYSTEM\NoSuchKey", ref found));
             WinRegUtilExtension.RelaseKeyValueInfoList(hive);
